@@ -165,7 +165,7 @@ namespace Torralia
                 objectInstance.transform.SetParent(transform,false);
                 objectInstance.transform.position=LaneOrigin(lane)+point;
                 // In team modes, colours follow the local player's team rather than the raw team index.
-                int display=!prep && session.State.mode!=GameMode.Standard
+                int display=!prep && session.State.mode!=GameMode.Expedition
                          && (session.State.mode==GameMode.Versus || session.State.duel)
                     ?(team!=session.State.players[session.Seat].teamId?1:0):team;
                 view=objectInstance.AddComponent<UnitView>();

@@ -18,7 +18,7 @@ namespace Torralia
             else if (id.Contains("slinger")) { style.shape = ShotShape.Arrow; style.sound = "Bow"; style.color = new Color(0.7f, 0.8f, 0.85f); }
             else if (role == 2 || healing)
             {
-                style.shape = race == Race.Dwarf ? ShotShape.Bolt : race == Race.Human ? ShotShape.Rune : ShotShape.Spirit;
+                style.shape = race == Race.Dwarf ? ShotShape.Light : race == Race.Human ? ShotShape.Rune : ShotShape.Spirit;
                 style.sound = "Magic";
                 style.color = race == Race.Dwarf ? new Color(0.3f, 0.85f, 1f) : race == Race.Human ? new Color(1f, 0.86f, 0.44f) : new Color(0.35f, 1f, 0.6f);
                 style.width = 0.13f;

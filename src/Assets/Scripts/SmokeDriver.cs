@@ -39,11 +39,11 @@ namespace Torralia
             if(session.Searching&&session.Search!=null&&session.Search.status=="Reserved"&&confirmedReservation!=session.Search.reservationId){confirmedReservation=session.Search.reservationId;session.ConfirmSearch(requestedRace>=0?requestedRace:0);}
             if(session.State==null)return;
             var s=session.State;var p=s.players[session.Seat];
-            if(!raceSent&&s.armyMode==ArmyMode.Kingdom&&!session.RacePreconfirmed&&(s.phase==MatchPhase.Lobby||s.phase==MatchPhase.Preparation)){session.Send(new GameCommand{action="race",value=requestedRace>=0?requestedRace:session.Seat%3});raceSent=true;return;}
+            if(!raceSent&&s.armyMode==ArmyMode.Classic&&!session.RacePreconfirmed&&(s.phase==MatchPhase.Lobby||s.phase==MatchPhase.Preparation)){session.Send(new GameCommand{action="race",value=requestedRace>=0?requestedRace:session.Seat%3});raceSent=true;return;}
             if(!started){started=true;Debug.Log("SMOKE_CONNECTED room="+session.RoomCode+" seat="+session.Seat);}
             if(s.phase!=(MatchPhase)lastPhase){lastPhase=(int)s.phase;Debug.Log("SMOKE_PHASE "+s.phase+" level="+p.level+" lives="+p.lives);}
             if(s.phase==MatchPhase.Lobby&&session.Seat==0&&s.players.Count>=2&&plannedRound<0){session.Send(new GameCommand{action="start"});plannedRound=0;}
-            if(s.mode==PlayMode.Round&&s.phase==MatchPhase.Preparation&&p.level>roundLimit){Debug.Log("SMOKE_CHECKPOINT waves="+(p.level-1)+" race="+p.race+" lives="+p.lives);enabledRun=false;Application.Quit();return;}
+            if(s.mode==GameMode.Expedition&&s.phase==MatchPhase.Preparation&&p.level>roundLimit){Debug.Log("SMOKE_CHECKPOINT waves="+(p.level-1)+" race="+p.race+" lives="+p.lives);enabledRun=false;Application.Quit();return;}
             if(s.phase==MatchPhase.Preparation&&plannedRound!=s.round){
                 plannedRound=s.round;
                 int gold=p.gold,count=p.army.Count;

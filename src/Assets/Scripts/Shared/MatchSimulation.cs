@@ -25,7 +25,7 @@ public sealed class MatchSimulation
         State.mode = mode;
         State.armyMode = armyMode;
         State.teamSize = teamSize;
-        State.ranked = ranked && mode != GameMode.Adventure;
+        State.ranked = ranked && mode != GameMode.Expedition;
         offerRandom = seed == 0 ? 1u : seed;
     }
 
@@ -82,7 +82,7 @@ public sealed class MatchSimulation
         PlayerState player = State.players[seat];
         player.forfeited = true; player.lives = 0; player.ready = true;
         foreach (Fighter fighter in State.fighters) if (fighter.ownerSeat == seat) fighter.hp = 0;
-        if (State.mode == GameMode.Adventure) return;
+        if (State.mode == GameMode.Expedition) return;
         bool a = TeamAlive(0), b = TeamAlive(1);
         if (!a || !b) FinishCompetition(a == b ? -1 : (!a ? 1 : 0));
     }
@@ -215,7 +215,7 @@ public sealed class MatchSimulation
     public PlayerState AddPlayer(string name)
     {
         if (State.phase != MatchPhase.Lobby || State.players.Count >= MaxPlayers) return null;
-        var player = new PlayerState { seat = State.players.Count, name = name, teamId = State.mode == GameMode.Adventure ? 0 : State.players.Count / State.teamSize };
+        var player = new PlayerState { seat = State.players.Count, name = name, teamId = State.mode == GameMode.Expedition ? 0 : State.players.Count / State.teamSize };
         State.players.Add(player); return player;
     }
 
@@ -235,7 +235,7 @@ public sealed class MatchSimulation
         }
         if (c.action == "start" && c.seat == 0 && State.phase == MatchPhase.Lobby)
         {
-            if (State.mode != GameMode.Adventure && State.players.Count != State.teamSize * 2) return false;
+            if (State.mode != GameMode.Expedition && State.players.Count != State.teamSize * 2) return false;
             Prepare(); return true;
         }
         if (State.phase != MatchPhase.Preparation || p.lives <= 0 || p.cleared)
@@ -435,7 +435,7 @@ public sealed class MatchSimulation
         int reward = won ? 25 + p.level * 8 : 0, interest = RoundIncome(p);
         p.gold += defeated + reward + interest;
         p.feedback = (won ? "Vlna poražena! " : "Ztracen život. Stejná vlna se opakuje. ") + "+" + (defeated + reward + interest) + " zlata";
-        if (won) { p.completedWaves = p.level; p.level++; p.cleared = State.mode == GameMode.Adventure && p.level > LastLevel; }
+        if (won) { p.completedWaves = p.level; p.level++; p.cleared = State.mode == GameMode.Expedition && p.level > LastLevel; }
         else p.lives--;
         p.ready = true;
     }

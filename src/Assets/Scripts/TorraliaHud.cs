@@ -1,0 +1,13 @@
+using UnityEngine;
+
+namespace Torralia
+{
+    public sealed class TorraliaHud : MonoBehaviour
+    {
+        public bool ModalOpen { get; set; }
+        static float Scale => Mathf.Clamp(Screen.height / 900f, .45f, 1.5f);
+        // This HUD draws no panels: only points off the GUI area are blocked.
+        public bool BlocksWorld(Vector2 uiPoint) { return !new Rect(0, 0, Screen.width / Scale, Screen.height / Scale).Contains(uiPoint); }
+        public static Vector2 ScreenToUi(Vector2 screen) { return new Vector2(screen.x, Screen.height - screen.y) / Scale; }
+    }
+}
