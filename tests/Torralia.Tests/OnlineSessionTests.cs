@@ -71,7 +71,6 @@ namespace Torralia.Tests
             Until(() => other.Profile.name == "Bob");
             Assert.NotEqual(first.Profile.id, other.Profile.id);
         }
-    }
 
         [Theory]
         [InlineData(3, "Nekompatibilní katalog serveru.")]
