@@ -61,7 +61,7 @@ namespace Torralia
 
     sealed class Profile { public string id, name, token; }
     sealed class Seat { public string token, profileId; public int index; public bool left; }
-    sealed class Room { public string code, queueKey; public MatchSimulation sim; public bool failed; public readonly List<Seat> seats = new List<Seat>(); }
+    sealed class Room { public string code, queueKey; public MatchSimulation sim; public readonly List<Seat> seats = new List<Seat>(); }
     sealed class Reservation { public string id; public long deadline; public List<Ticket> tickets; }
 
     sealed class Ticket
@@ -118,9 +118,7 @@ namespace Torralia
             foreach (var room in rooms.Values)
             {
                 var state = room.sim.State;
-                if (room.failed) { continue; }
-                try { if (state.phase != MatchPhase.Finished) { room.sim.Step(); } }
-                catch (Exception ex) { room.failed = true; Console.Error.WriteLine("Room " + room.code + " stopped: " + ex); }
+                if (state.phase != MatchPhase.Finished) { room.sim.Step(); }
                 if (state.phase == MatchPhase.Finished && state.ranked && !state.resultRecorded) { Record(room); }
             }
             Sweep();
@@ -128,11 +126,10 @@ namespace Torralia
 
         public IResult CreateProfile(JoinData data)
         {
-            if (data == null || string.IsNullOrWhiteSpace(data.name)) { return Fail(400, "invalid_name"); }
+            if (data == null) { return Fail(400, "invalid_request"); }
             lock (gate)
             {
-                var name = data.name.Trim();
-                var profile = new Profile { id = Hex(16), name = name.Length > 32 ? name.Substring(0, 32) : name, token = Hex(32) };
+                var profile = new Profile { id = Hex(16), name = data.name, token = Hex(32) };
                 profiles[profile.id] = profileTokens[profile.token] = profile;
                 return Json(new ProfileReply { id = profile.id, name = profile.name, token = profile.token });
             }
@@ -168,9 +165,6 @@ namespace Torralia
             return new JoinReply { code = room.code, token = seat.token, seat = seat.index, protocol = OnlineProtocol.Version };
         }
 
-        static string PlayerName(JoinData data, Profile profile) =>
-            data == null || string.IsNullOrWhiteSpace(data.name) ? profile.name : data.name.Trim();
-
         public IResult CreateRoom(string token, JoinData data)
         {
             lock (gate)
@@ -182,7 +176,7 @@ namespace Torralia
                 try { sim.ConfigureCompetition((GameMode)data.mode, (ArmyMode)data.armyMode, data.teamSize); }
                 catch (ArgumentException) { return Fail(400, "invalid_options"); }
                 var room = OpenRoom(sim, null);
-                return Json(Sit(room, profile, sim.AddPlayer(PlayerName(data, profile))));
+                return Json(Sit(room, profile, sim.AddPlayer(data.name)));
             }
         }
 
@@ -192,9 +186,10 @@ namespace Torralia
             {
                 var profile = FindProfile(token);
                 if (profile == null) { return Fail(401, "unauthorized"); }
+                if (data == null) { return Fail(400, "invalid_request"); }
                 if (!rooms.TryGetValue(code.ToUpperInvariant(), out var room)) { return Fail(404, "unknown_room"); }
                 if (room.sim.State.ranked) { return Fail(409, "room_closed"); } // ranked rooms seat only their matched players
-                var player = room.sim.AddPlayer(PlayerName(data, profile));
+                var player = room.sim.AddPlayer(data.name);
                 return player == null ? Fail(409, "room_closed") : Json(Sit(room, profile, player));
             }
         }
@@ -423,13 +418,7 @@ namespace Torralia
 
         public IResult Rankings(string token, IQueryCollection query)
         {
-            int mode = 1, armyMode = 0, teamSize = 1;
-            bool Number(string key, ref int value) => !query.ContainsKey(key) || int.TryParse(query[key].ToString(), out value);
-            if (!Number("mode", ref mode) || !Number("armyMode", ref armyMode) || !Number("teamSize", ref teamSize) ||
-                (query.ContainsKey("hall") && !bool.TryParse(query["hall"].ToString(), out _)))
-            {
-                return Fail(400, "invalid_query");
-            }
+            int.TryParse(query["mode"], out var mode); int.TryParse(query["armyMode"], out var armyMode); int.TryParse(query["teamSize"], out var teamSize);
             lock (gate) // one season in memory: hall=true and hall=false read the same table
             {
                 var key = new MatchOptions { mode = mode, armyMode = armyMode, teamSize = teamSize }.QueueKey;
