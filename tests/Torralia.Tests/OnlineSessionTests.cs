@@ -36,7 +36,7 @@ namespace Torralia.Tests
         public void FriendJoinsByInvitationLink()
         {
             using var server = GameProcess.Server(out var endpoint);
-            UseDataFolder(); var host = Session(endpoint); host.CreateRoom("Host");
+            UseDataFolder(); var host = Session(endpoint); host.SetPrivateOptions(1, 0, 1); host.CreateRoom("Host");
             Until(() => host.State != null);
             UseDataFolder(); var friend = Session(null);
             Assert.False(friend.JoinInvitation("https://torralia.com/invite/ABC12", "Friend"));
@@ -44,6 +44,9 @@ namespace Torralia.Tests
             Assert.True(friend.JoinInvitation(host.InviteLink, "Friend"));
             Until(() => friend.State != null && host.State.players.Count == 2);
             Assert.Equal((1, host.RoomCode, "Friend"), (friend.Seat, friend.RoomCode, friend.State.players[1].name));
+            host.Send(new GameCommand { action = "start" });
+            Until(() => friend.State.phase == MatchPhase.Preparation);
+            Assert.Equal(GameMode.Versus, friend.State.mode);
             Assert.True(friend.JoinInvitation("torralia://join?code=" + (host.RoomCode == "ABCDEF" ? "ABCDE0" : "ABCDEF") + "&server=" + Uri.EscapeDataString(endpoint), "Friend"));
             Until(() => friend.Status == "Místnost neexistuje.");
             host.Leave(); friend.Leave();

@@ -60,7 +60,7 @@ namespace Torralia.Tests
             Assert.Equal("Searching", Ok<QueueReply>("PUT", "/matchmaking/tickets/t1", a, Options(1, revision)).status);
             Assert.Equal("t1", Ok<QueueReply>("PUT", "/matchmaking/tickets/t1", a, Options(1, revision)).requestId);
             var again = Call("PUT", "/matchmaking/tickets/t2", a, Options(1, revision));
-            Assert.Equal((409, "already_searching"), (again.code, JsonUtility.FromJson<ApiError>(again.text).error));
+            Assert.Equal((409, "{\"error\":\"already_searching\"}"), again);
             Ok<QueueReply>("PUT", "/matchmaking/tickets/t3", b, Options(1, revision));
             var reserved = Ok<QueueReply>("GET", "/matchmaking/tickets/t1", a);
             Assert.Equal(("Reserved", 2), (reserved.status, reserved.members.Length));
@@ -72,8 +72,6 @@ namespace Torralia.Tests
             var back = Ok<QueueReply>("GET", "/matchmaking/tickets/t1", a);
             Assert.Equal(("Searching", "player_left"), (back.status, back.reason));
         }
-
-        [Serializable] sealed class ApiError { public string error; }
 
         public void Dispose() { http.Dispose(); server.Dispose(); }
     }
