@@ -1,3 +1,4 @@
+using System;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -19,6 +20,16 @@ namespace Torralia.Tests
                 Assert.Contains("SMOKE_CHECKPOINT waves=1", game.WaitFor("SMOKE_CHECKPOINT"));
                 Assert.Equal(0, game.Exit());
             }
+        }
+
+        [Fact]
+        public void FriendStartedWithAnInvitationJoinsThatRoom()
+        {
+            using var server = GameProcess.Server(out var endpoint);
+            using var host = new GameProcess("Player", null, "--sf-server", endpoint, "--sf-smoke", "create", "host.png", "--sf-profile-slot", "host");
+            var code = Regex.Match(host.WaitFor("SMOKE_CONNECTED"), "room=([0-9A-F]{6})").Groups[1].Value;
+            using var friend = new GameProcess("Player", null, "--sf-server", endpoint, "--sf-invite", "torralia://join?code=" + code + "&server=" + Uri.EscapeDataString(endpoint));
+            Assert.Contains("TORRALIA_JOINED code=" + code + " seat=1", friend.WaitFor("TORRALIA_JOINED", 60));
         }
     }
 }

@@ -20,7 +20,7 @@ namespace Torralia
             motion.ConfigureCombat(Clip("heavy"), Clip("ranged"), Clip("spell"), Clip("quick"), Clip("death"));
 
             var root = new GameObject("Battle view"); root.SetActive(false);
-            var view = root.AddComponent<BattleView>(); root.AddComponent<TorraliaHud>();
+            var view = root.AddComponent<BattleView>(); root.AddComponent<TorraliaHud>().Configure(session);
             view.Configure(session, camera, warrior, Paint(new Color(.2f, .9f, .65f)), Paint(new Color(1f, .27f, .15f)), Paint(new Color(1f, .8f, .3f)));
             var camps = new GameObject[MatchSimulation.MaxPlayers];
             for (int seat = 0; seat < camps.Length; seat++)
