@@ -189,6 +189,7 @@ namespace Torralia
                 if (data == null) { return Fail(400, "invalid_request"); }
                 if (!rooms.TryGetValue(code.ToUpperInvariant(), out var room)) { return Fail(404, "unknown_room"); }
                 if (room.sim.State.ranked) { return Fail(409, "room_closed"); } // ranked rooms seat only their matched players
+                if (room.sim.State.mode != GameMode.Expedition && room.sim.State.players.Count >= room.sim.State.teamSize * 2) { return Fail(409, "room_closed"); } // both teams are full
                 var player = room.sim.AddPlayer(data.name);
                 return player == null ? Fail(409, "room_closed") : Json(Sit(room, profile, player));
             }

@@ -41,11 +41,11 @@ namespace Torralia.Tests
             Assert.Equal(404, Call("POST", "/rooms/" + (host.code == "ABCDEF" ? "ABCDE0" : "ABCDEF") + "/join", b, versus).code);
             var guest = Ok<JoinReply>("POST", "/rooms/" + host.code + "/join", b, versus);
             Assert.Equal(1, guest.seat);
+            Assert.Equal(409, Call("POST", "/rooms/" + host.code + "/join", c, versus).code);
             Ok<object>("POST", "/rooms/" + host.code + "/command", guest.token, "{\"seat\":0,\"action\":\"race\",\"value\":2}");
             Ok<object>("POST", "/rooms/" + host.code + "/command", host.token, "{\"seat\":0,\"action\":\"start\"}");
             var state = Ok<MatchState>("GET", "/rooms/" + host.code + "/state", host.token);
             Assert.Equal((Race.Human, Race.Orc, MatchPhase.Preparation), (state.players[0].race, state.players[1].race, state.phase));
-            Assert.Equal(409, Call("POST", "/rooms/" + host.code + "/join", c, versus).code);
             Assert.Equal(401, Call("GET", "/rooms/" + host.code + "/state", a).code);
         }
 
