@@ -69,7 +69,7 @@ namespace Torralia
             effects=new GameObject("Transient battle effects").transform; effects.SetParent(transform,false);
             for(int i=0;i<transform.childCount;i++) if(transform.GetChild(i).name.StartsWith("Arena ")) arenas.Add(transform.GetChild(i).gameObject);
             foreach(GameObject arena in arenas) themes.Add(arena.GetComponent<BattlefieldTheme>());
-            cellMarker=GameObject.CreatePrimitive(PrimitiveType.Quad); cellMarker.name="Formation cursor";
+            cellMarker=GameObject.CreatePrimitive(PrimitiveType.Cube); cellMarker.name="Formation cursor";
             Object.Destroy(cellMarker.GetComponent<Collider>()); cellMarker.transform.localScale=new Vector3(1.9f,.025f,1.9f);
             markerMaterial=new Material(Shader.Find("Sprites/Default"));
             cellMarker.GetComponent<Renderer>().sharedMaterial=markerMaterial; cellMarker.SetActive(false);
