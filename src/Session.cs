@@ -297,7 +297,7 @@ namespace Torralia
             }
             var queueOptions = JsonUtility.FromJson<QueueOptionsReply>(options.text);
             var snapshot = JsonUtility.FromJson<CatalogSnapshot>(catalogReply.text);
-            if (queueOptions.protocol != 4 || snapshot.protocol != 4)
+            if (queueOptions.protocol != OnlineProtocol.Version || snapshot.protocol != OnlineProtocol.Version)
             {
                 Status = "Server vyžaduje jinou verzi hry."; Searching = Connecting = false; yield break;
             }
@@ -447,7 +447,7 @@ namespace Torralia
 
         private void AdoptRoom(JoinReply joined)
         {
-            if (joined == null || joined.protocol != 4 || string.IsNullOrEmpty(joined.token))
+            if (joined == null || joined.protocol != OnlineProtocol.Version || string.IsNullOrEmpty(joined.token))
             {
                 Status = "Server vrátil neplatné připojení."; return;
             }
@@ -573,7 +573,7 @@ namespace Torralia
             yield return Request("/catalog", "GET", null, text => catalogText = text);
             if (catalogText == null) { Connecting = false; yield break; }
             var refreshed = JsonUtility.FromJson<CatalogSnapshot>(catalogText);
-            if (refreshed == null || refreshed.protocol != 4 || refreshed.units == null || refreshed.spells == null)
+            if (refreshed == null || refreshed.protocol != OnlineProtocol.Version || refreshed.units == null || refreshed.spells == null)
             {
                 Connecting = false; Status = "Nekompatibilní katalog serveru."; yield break;
             }
@@ -590,7 +590,7 @@ namespace Torralia
             if (result == null) { yield break; }
 
             var joined = JsonUtility.FromJson<JoinReply>(result);
-            if (joined == null || joined.protocol != 4 || string.IsNullOrEmpty(joined.token))
+            if (joined == null || joined.protocol != OnlineProtocol.Version || string.IsNullOrEmpty(joined.token))
             {
                 Status = "Nekompatibilní odpověď serveru.";
                 yield break;

@@ -3,7 +3,7 @@ using System;
 namespace Torralia
 {
     [Serializable]
-    public sealed class CatalogSnapshot { public int protocol = 4; public UnitSpec[] units; public SpellSpec[] spells; public EnemySpec[] enemies; public WaveSpec[] waves; }
+    public sealed class CatalogSnapshot { public int protocol = OnlineProtocol.Version; public UnitSpec[] units; public SpellSpec[] spells; public EnemySpec[] enemies; public WaveSpec[] waves; }
     public static class Combat
     {
         public static int Damage(int raw, int armor) { return Math.Max(1, raw * 100 / (100 + Math.Max(0, armor) * 6)); }

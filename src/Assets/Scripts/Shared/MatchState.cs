@@ -57,7 +57,7 @@ public sealed class GameCommand { public int seat, sequence, kind, unitId, colum
 [Serializable]
 public sealed class MatchOptions
 {
-    public int protocol = 4; public int mode = 1;
+    public int protocol = OnlineProtocol.Version; public int mode = 1;
     public int armyMode; public int teamSize = 1; public string rulesRevision;
     public bool Valid => (mode == 1 || mode == 2) &&
         (armyMode == 0 || armyMode == 1) &&
