@@ -232,7 +232,7 @@ namespace Torralia
                 cellMarker.transform.position=LaneOrigin(session.Seat)+FormationPoint(Hiring?HireColumn:col,Hiring?HireRow:row)+Vector3.up*.12f;
                 markerMaterial.color=new Color(.15f,.9f,.65f,.35f);
             }
-            else if(dragging && !blocked && col>=0 && col<8 && row>=0 && row<5)
+            else if(dragging && !blocked && col>=0 && col<MatchSimulation.Columns && row>=0 && row<MatchSimulation.Rows)
             {
                 cellMarker.SetActive(true);
                 cellMarker.transform.position=LaneOrigin(session.Seat)+FormationPoint(col,row)+Vector3.up*.12f;
@@ -273,7 +273,7 @@ namespace Torralia
         {
             if(!CanBuild) return;
             PlayerState player=session.State.players[session.Seat];
-            for(int row=0;row<5;row++)for(int col=0;col<8;col++)
+            for(int row=0;row<MatchSimulation.Rows;row++)for(int col=0;col<MatchSimulation.Columns;col++)
                 if(MatchSimulation.CellFree(player,col,row,-1)){session.Send(new GameCommand{action="buy",kind=kind,column=col,row=row});return;}
         }
 

@@ -48,9 +48,9 @@ namespace Torralia
                 plannedRound=s.round;
                 int gold=p.gold,count=p.army.Count;
                 int forced=string.IsNullOrEmpty(requestedUnit)?-1:Array.FindIndex(session.Units,u=>u.id==requestedUnit&&u.race==p.race);
-                for(int row=0;row<3;row++)for(int column=0;column<8;column++)
+                for(int row=0;row<3;row++)for(int column=0;column<MatchSimulation.Columns;column++)
                 {
-                    int unit=s.armyMode==ArmyMode.Prophet?p.offer[(row*8+column)%p.offer.Length]:forced>=0?forced:(int)p.race*4+(row==0?0:((row==2&&column%3==0)?2:1));
+                    int unit=s.armyMode==ArmyMode.Prophet?p.offer[(row*MatchSimulation.Columns+column)%p.offer.Length]:forced>=0?forced:(int)p.race*4+(row==0?0:((row==2&&column%3==0)?2:1));
                     int price=session.Units[unit].cost;
                     if(forced>=0&&count>0)continue;
                     if(count<MatchSimulation.FoodCapacity(p)&&gold>=price&&MatchSimulation.CellFree(p,column,row,-1))
