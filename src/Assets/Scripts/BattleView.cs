@@ -130,7 +130,7 @@ namespace Torralia
                                 Fighter enemy=state.fighters.Find(x=>x.id==f.target);
                                 bool enemyHeal=enemy!=null && enemy.team==f.team;
                                 UnitSpec source=f.ownerSeat>=0 || f.team==0?session.Units[f.kind]:null;
-                                CombatStyle style=CombatStyle.For(source!=null?source.id:session.Enemies[f.kind].id,(Race)(source!=null?(int)source.race:(int)Race.Human),source!=null?source.animationRole:(f.heal>0?2:(f.range>300?1:0)),enemyHeal);
+                                CombatStyle style=CombatStyle.For(source!=null?source.id:session.Enemies[f.kind].id,source!=null?source.race:Race.Human,source!=null?source.animationRole:(f.heal>0?2:(f.range>300?1:0)),enemyHeal);
                                 // Only the watched lane spawns effects and plays attack audio.
                                 if(f.lane==MatchSimulation.BattleLane(state,WatchedSeat))
                                 {

@@ -35,7 +35,7 @@ namespace Torralia
                     Fighter ally = null;
                     foreach (Fighter other in state.fighters)
                     {
-                        if (other.hp <= 0 || other.team != f.team || other.lane != f.lane || other.hp >= other.maxHp || Distance(f, other) >= (long)800 * 800) continue;
+                        if (other.hp <= 0 || other.team != f.team || other.lane != f.lane || other.hp >= other.maxHp || Distance(f, other) >= 800 * 800) continue;
                         if (ally == null || other.hp * ally.maxHp < ally.hp * other.maxHp) ally = other;
                     }
                     if (ally != null) { ally.hp = Math.Min(ally.maxHp, ally.hp + f.heal); f.target = ally.id; f.cooldown = f.period; f.attackTick = state.tick; continue; }
@@ -67,7 +67,7 @@ namespace Torralia
                     int dx = first.x - second.x, dz = first.z - second.z; long distance = (long)dx * dx + (long)dz * dz;
                     if (distance >= 16900) continue;
                     if (distance == 0) { first.x -= 3; second.x += 3; continue; }
-                    int actual = (int)Math.Sqrt((double)distance), push = Math.Min(8, (130 - actual) / 2);
+                    int actual = (int)Math.Sqrt(distance), push = Math.Min(8, (130 - actual) / 2);
                     int pushX = dx * push / Math.Max(1, actual), pushZ = dz * push / Math.Max(1, actual);
                     first.x += pushX; second.x -= pushX; first.z += pushZ; second.z -= pushZ;
                 }
