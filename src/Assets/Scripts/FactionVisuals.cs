@@ -6,8 +6,8 @@ namespace Torralia
     {
         public static GameObject Prefab(UnitSpec unit, int rank, GameObject fallback)
         {
-            string clip = unit.visuals != null && rank < unit.visuals.Length ? unit.visuals[rank] : unit.race.ToString();
-            return Resources.Load<GameObject>("Factions/" + clip) ?? fallback;
+            string visual = unit.visuals != null && rank < unit.visuals.Length ? unit.visuals[rank] : unit.race.ToString();
+            return Resources.Load<GameObject>("Factions/" + visual) ?? fallback;
         }
         public static GameObject EnemyPrefab(string visual, GameObject fallback)
         { return Resources.Load<GameObject>("Factions/" + visual) ?? fallback; }

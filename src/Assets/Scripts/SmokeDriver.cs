@@ -27,10 +27,10 @@ namespace Torralia
             int race=Array.IndexOf(args,"--sf-race");int raceValue;
             if(race>=0&&race+1<args.Length&&int.TryParse(args[race+1],out raceValue)&&raceValue>=0&&raceValue<3)requestedRace=raceValue;
             int forcedUnit=Array.IndexOf(args,"--sf-smoke-unit");if(forcedUnit>=0&&forcedUnit+1<args.Length)requestedUnit=args[forcedUnit+1];
-            string mode0=args[index+1];output=args[index+2];
-            if(mode0=="match"){session.BeginSearch("Smoke "+(requestedRace>=0?requestedRace.ToString():"Player"),new MatchOptions{mode=smokeMode,teamSize=smokeSize,armyMode=smokeArmyMode});return;}
-            if(mode0=="create")session.CreateRoom("Smoke Host");
-            else if(mode0=="solo")session.StartSolo();else session.JoinRoom(mode0,"Smoke Friend");
+            string scenario=args[index+1];output=args[index+2];
+            if(scenario=="match"){session.BeginSearch("Smoke "+(requestedRace>=0?requestedRace.ToString():"Player"),new MatchOptions{mode=smokeMode,teamSize=smokeSize,armyMode=smokeArmyMode});return;}
+            if(scenario=="create")session.CreateRoom("Smoke Host");
+            else if(scenario=="solo")session.StartSolo();else session.JoinRoom(scenario,"Smoke Friend");
         }
         void Update()
         {
